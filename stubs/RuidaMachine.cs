@@ -43,8 +43,7 @@ public class RuidaMachine {
         }
     }
     void Reply(IPEndPoint ep, params int[] b) {
-        byte[] o = new byte[b.Length];
-        for (int i = 0; i < b.Length; i++) o[i] = Ruida.Swz(b[i], Magic);
+        byte[] o = new RuidaLink(null, Magic).Sw(b);
         sock.Send(o, o.Length, ep);
     }
 

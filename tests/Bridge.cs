@@ -47,8 +47,6 @@ static class Bridge {
     public static string Api(string path, string json) { Start(); string r = Http("POST", path, json); return r.Substring(r.IndexOf("\r\n\r\n") + 4); }
     /// <summary>Bytes cifrados como los manda la página, en JSON.</summary>
     public static string Chunk(int magic, params int[] plain) {
-        string[] s = new string[plain.Length];
-        for (int i = 0; i < plain.Length; i++) s[i] = Ruida.Swz(plain[i], magic).ToString();
-        return "[" + string.Join(",", s) + "]";
+        return "[" + string.Join(",", new RuidaLink(null, magic).Sw(plain)) + "]";
     }
 }
