@@ -115,7 +115,7 @@ class RuidaLink {
         byte[] f = R ?? Recv(800);
         for (int i = 0; i < 3 && f != null && (f.Length < 4 || f[0] != 0xDA || f[1] != 0x01 || f[2] != hi || f[3] != lo); i++)
             f = Recv(800);
-        if (f == null || f.Length < 9 || f[0] != 0xDA) return null;
+        if (f == null || f.Length < 9 || f[0] != 0xDA || f[1] != 0x01 || f[2] != hi || f[3] != lo) return null;
         return Ruida.Dec35(f, 4);
     }
 }
