@@ -111,8 +111,7 @@ class RuidaLink {
     public void Ping() { Send(Sw(0xCE)); }
     /// <summary>Regla de 0xDA 0x00 -&gt; 0xDA 0x01. Con tarjeta no activada respondería 0xCC.</summary>
     public long? Query(int hi, int lo) {
-        byte[] R = Send(Sw(0xDA, 0x00, hi, lo));
-        byte[] f = R ?? Recv(800);
+        byte[] f = Send(Sw(0xDA, 0x00, hi, lo)) ?? Recv(800);
         for (int i = 0; i < 3 && f != null && (f.Length < 4 || f[0] != 0xDA || f[1] != 0x01 || f[2] != hi || f[3] != lo); i++)
             f = Recv(800);
         if (f == null || f.Length < 9 || f[0] != 0xDA || f[1] != 0x01 || f[2] != hi || f[3] != lo) return null;
